@@ -40,6 +40,101 @@ namespace GarraLio
         private string _selectedCategory = "All";
         private string _selectedDnsTarget = "google.com";
 
+        /// <summary>
+        /// No logo ships with the program, so CreateAppIcon always draws its own icon.
+        /// </summary>
+        private const string MasterLogoBase64 = "";
+
+        // Data files and the core engines, all under the program's own folder.
+        private string _appDir;
+        private string _configsPath;
+        private string _subsPath;
+        private string _settingsPath;
+        private string _coreDir;
+        private string _xrayExePath;
+        private string _singboxExePath;
+        private string _openvpnExePath;
+
+        private System.Windows.Threading.DispatcherTimer _uptimeTimer;
+        private System.Windows.Threading.DispatcherTimer _dnsAutoSwitchTimer;
+
+        // Window chrome and title bar.
+        private Border _outerBorder;
+        private Border _sidebarBorder;
+        private Grid _contentHost;
+        private TextBlock _txtAppBarTitle;
+        private StackPanel _appBarActionsSp;
+        private TextBlock _lblSpeedDownHeader;
+        private TextBlock _lblSpeedUpHeader;
+        private Border _badgeProtected;
+        private TextBlock _txtHeaderStatus;
+        private System.Windows.Shapes.Ellipse _dotSidebar;
+        private TextBlock _lblSidebarStatus;
+        private TextBlock _lblSidebarServer;
+        private TextBlock _lblSidebarProxy;
+
+        // Dashboard.
+        private System.Windows.Shapes.Ellipse _ringPower;
+        private TextBlock _lblPowerShield;
+        private TextBlock _lblHomeStatus;
+        private TextBlock _lblHomeSub;
+        private TextBlock _lblPowerText;
+        private TextBlock _lblActiveServerProto;
+        private TextBlock _lblActiveServerName;
+        private TextBlock _lblActiveServerDetails;
+        private Border _cardActiveNote;
+        private TextBlock _txtActiveNoteBadges;
+        private TextBlock _txtActiveNoteText;
+        private Border _chipStandard;
+        private Border _chipTurbo;
+        private Border _chipGaming;
+        private Border _chipAntiCensor;
+        private TextBlock _txtStandardChip;
+        private TextBlock _txtTurboChip;
+        private TextBlock _txtGamingChip;
+        private TextBlock _txtAntiCensorChip;
+        private TextBlock _lblSpeedModeText;
+        private TextBlock _lblHomeUptime;
+        private TextBlock _lblCoreInboundPorts;
+        private TextBlock _lblSpeedDown;
+        private TextBlock _lblSpeedUp;
+        private TextBlock _lblTrafficTotal;
+
+        // Settings page.
+        private ComboBox _cmbTheme;
+        private ComboBox _cmbSpeedMode;
+        private ComboBox _cmbRoutingMode;
+        private ComboBox _cmbDomainStrategy;
+        private ComboBox _cmbLogLevel;
+        private TextBox _txtMtu;
+        private TextBox _txtSocksPort;
+        private TextBox _txtHttpPort;
+        private TextBox _txtPrimaryDns;
+        private TextBox _txtSecondaryDns;
+
+        // Lists and the select bar.
+        private StackPanel _spSubsList;
+        private StackPanel _spConfigList;
+        private TextBox _txtSearch;
+        private Border _barMultiSelect;
+        private TextBlock _lblSelectedCount;
+        private Button _btnDeleteSelected;
+        private Button _btnShareSelected;
+
+        // Connection and view state.
+        private VpnConfig _activeConfig;
+        private System.Diagnostics.Process _coreProcess;
+        private bool _isConnected;
+        private bool _isConnecting;
+        private bool _isSelectMode;
+        private bool _isSyncingControls;
+        private int _currentTab;
+        private DateTime _connectTime;
+        private long _lastBytesIn;
+        private long _lastBytesOut;
+        private long _sessionBytesIn;
+        private long _sessionBytesOut;
+
         public MainWindow()
         {
             // Crisp text rendering settings
