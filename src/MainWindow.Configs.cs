@@ -12,8 +12,6 @@ namespace GarraLio
         private void ShowAddConfigDialog() { throw new NotImplementedException("issue 6"); }
         private string PromptPasswordDialog(string title, string message) { throw new NotImplementedException("issue 6"); }
         private void SetActiveConfig(VpnConfig c) { throw new NotImplementedException("issue 6"); }
-        private void ShowExportDialog(List<VpnConfig> configs) { throw new NotImplementedException("issue 7"); }
-        private void ShowCopyAndQrDialog(VpnConfig c) { throw new NotImplementedException("issue 7"); }
         private void Connect() { throw new NotImplementedException("issue 8"); }
         private void ToggleConnection() { throw new NotImplementedException("issue 8"); }
         private void Disconnect() { throw new NotImplementedException("issue 8"); }
