@@ -7,11 +7,6 @@ namespace GarraLio
 {
     public partial class MainWindow : Window
     {
-        private Grid BuildConfigsGrid() { throw new NotImplementedException("issue 6"); }
-        private void RefreshFilterChips() { throw new NotImplementedException("issue 6"); }
-        private void ShowAddConfigDialog() { throw new NotImplementedException("issue 6"); }
-        private string PromptPasswordDialog(string title, string message) { throw new NotImplementedException("issue 6"); }
-        private void SetActiveConfig(VpnConfig c) { throw new NotImplementedException("issue 6"); }
         private void Connect() { throw new NotImplementedException("issue 8"); }
         private void ToggleConnection() { throw new NotImplementedException("issue 8"); }
         private void Disconnect() { throw new NotImplementedException("issue 8"); }

@@ -116,6 +116,7 @@ namespace GarraLio
         private StackPanel _spSubsList;
         private StackPanel _spConfigList;
         private TextBox _txtSearch;
+        private WrapPanel _wpFilterChips;
         private Border _barMultiSelect;
         private TextBlock _lblSelectedCount;
         private Button _btnDeleteSelected;
