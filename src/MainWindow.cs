@@ -189,6 +189,11 @@ namespace GarraLio
             // Files or text dropped anywhere on the window reach OnWindowDrop.
             AllowDrop = true;
             Drop += OnWindowDrop;
+
+            // Auto-connect waits until the window has loaded, so that the status controls are
+            // shown and any error appears over the window.
+            Loaded += (s, e) => { if (_settings.AutoConnect && _activeConfig != null) Connect(); };
+            System.Net.NetworkInformation.NetworkChange.NetworkAvailabilityChanged += OnNetworkAvailabilityChanged;
         }
 
         /// <summary>
