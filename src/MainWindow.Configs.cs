@@ -7,9 +7,6 @@ namespace GarraLio
 {
     public partial class MainWindow : Window
     {
-        private int MeasureLatency(string host, int port, string protocol) { throw new NotImplementedException("issue 9"); }
-        private void MeasureConfigsAuthentic(List<VpnConfig> configs) { throw new NotImplementedException("issue 9"); }
-        private void AutoPingConfigs(List<VpnConfig> configs) { throw new NotImplementedException("issue 9"); }
         private void SyncSubscription(SubscriptionItem sub) { throw new NotImplementedException("issue 10"); }
         private Grid BuildDnsGrid() { throw new NotImplementedException("issue 11"); }
         private void RefreshDnsList() { throw new NotImplementedException("issue 11"); }
