@@ -7,7 +7,6 @@ namespace GarraLio
 {
     public partial class MainWindow : Window
     {
-        private void SyncSubscription(SubscriptionItem sub) { throw new NotImplementedException("issue 10"); }
         private Grid BuildDnsGrid() { throw new NotImplementedException("issue 11"); }
         private void RefreshDnsList() { throw new NotImplementedException("issue 11"); }
         private void OnDnsAutoSwitchTick(object sender, EventArgs e) { throw new NotImplementedException("issue 11"); }
