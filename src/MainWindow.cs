@@ -115,6 +115,7 @@ namespace GarraLio
         // Lists and the select bar.
         private StackPanel _spSubsList;
         private StackPanel _spConfigList;
+        private StackPanel _spDnsList;
         private TextBox _txtSearch;
         private WrapPanel _wpFilterChips;
         private Border _barMultiSelect;
