@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -94,13 +95,11 @@ namespace GarraLio
 
             string search = _txtSearch != null ? _txtSearch.Text.Trim().ToLowerInvariant() : "";
 
-            // Sort configs: pinned items float to the top
-            _configs.Sort((a, b) =>
-            {
-                if (a.IsPinned && !b.IsPinned) return -1;
-                if (!a.IsPinned && b.IsPinned) return 1;
-                return 0;
-            });
+            // Sort configs: pinned items float to the top. OrderBy is a stable sort, so each group
+            // keeps its order; List.Sort is not, and would shuffle longer lists on every redraw.
+            List<VpnConfig> ordered = _configs.OrderBy(c => c.IsPinned ? 0 : 1).ToList();
+            _configs.Clear();
+            _configs.AddRange(ordered);
 
             int displayedCount = 0;
             for (int i = 0; i < _configs.Count; i++)
