@@ -51,6 +51,30 @@ namespace GarraLio.Tests
         }
 
         [Fact]
+        public void PlainListTakesNitroLinesAndPassesOverLockedOnes()
+        {
+            List<VpnConfig> one = new List<VpnConfig> { ConfigParser.ParseSingle("trojan://pw@n.example.com:443#In Nitro") };
+            string open = NitroFormat.Export(one, new NitroExportOptions());
+            string locked = NitroFormat.Export(one, new NitroExportOptions { Password = "x" });
+            List<VpnConfig> configs = ConfigParser.ParseAll("vless://id@a.example.com:443#A\n" + open + "\n" + locked + "\n", "s", null);
+            Assert.Equal(new[] { "A", "In Nitro" }, configs.Select(c => c.Name).ToArray());
+            Assert.Equal("Nitro", configs[1].Category);
+            Assert.All(configs, c => Assert.Equal("s", c.SubscriptionId));
+        }
+
+        [Theory]
+        [InlineData("ss://Y2hhY2hhMjAtaWV0Zi1wb2x5MTMwNTpzZWNyZXQ@s.example.com:8388#SIP002", "chacha20-ietf-poly1305", "secret")]
+        [InlineData("ss://2022-blake3-aes-128-gcm:c2VjcmV0@s.example.com:8388#Plain", "2022-blake3-aes-128-gcm", "c2VjcmV0")]
+        [InlineData("ss://YWVzLTI1Ni1nY206cHcveEAxMC4xLjIuMzo4Mzg4#Old", "aes-256-gcm", "pw/x")]
+        public void ShadowsocksFormsGiveTheirMethodAndPassword(string link, string method, string password)
+        {
+            Dictionary<string, object> proxy = Json.Obj(Json.Arr(Json.Parse(XrayConfigBuilder.Build(ConfigParser.ParseSingle(link), new NitroSettings()))["outbounds"])[0]);
+            Dictionary<string, object> server = Json.Obj(Json.Arr(Json.Obj(proxy, "settings")["servers"])[0]);
+            Assert.Equal(method, server["method"]);
+            Assert.Equal(password, server["password"]);
+        }
+
+        [Fact]
         public void OpenVpnProfileBecomesOneConfigNamedAfterTheFile()
         {
             string profile = "client\ndev tun\nproto udp\nremote vpn.example.com 1195\nremote backup.example.com\n<ca>\nxyz\n</ca>\n";
