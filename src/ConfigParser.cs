@@ -114,7 +114,7 @@ namespace GarraLio
                 VpnConfig wg = ParseWireguardConf(text, name);
                 if (wg != null) results.Add(wg);
             }
-            else if (!text.Contains("://") && Regex.IsMatch(text, @"^\s*remote\s+\S+", RegexOptions.Multiline))
+            else if (Regex.IsMatch(text, @"^\s*remote\s+\S+", RegexOptions.Multiline | RegexOptions.IgnoreCase))
             {
                 VpnConfig ovpn = ParseOpenVpn(text, name);
                 if (ovpn != null) results.Add(ovpn);

@@ -77,7 +77,7 @@ namespace GarraLio.Tests
         [Fact]
         public void OpenVpnProfileBecomesOneConfigNamedAfterTheFile()
         {
-            string profile = "client\ndev tun\nproto udp\nremote vpn.example.com 1195\nremote backup.example.com\n<ca>\nxyz\n</ca>\n";
+            string profile = "# from https://vpn.example.com/get\nclient\ndev tun\nproto udp\nremote vpn.example.com 1195\nremote backup.example.com\n<ca>\nxyz\n</ca>\n";
             VpnConfig cfg = ConfigParser.ParseAll(profile, null, "office").Single();
             Assert.Equal("OpenVPN", cfg.Protocol);
             Assert.Equal("vpn.example.com", cfg.Server);
