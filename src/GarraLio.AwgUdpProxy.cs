@@ -252,9 +252,14 @@ namespace GarraLio
             }
             if (ip == null) throw new Exception("Failed to resolve WireGuard host: " + clean);
             _remoteIp = ip;
-            // Binding to loopback port 0 lets the OS choose the port, and LocalPort reports it
-            // back.
-            _udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            // The socket is bound to every local address of the server's family, since one bound
+            // to loopback cannot reach a remote server. An IPv6 socket also takes IPv4, because
+            // the core sends from 127.0.0.1. Port 0 lets the OS choose the port, and LocalPort
+            // reports it back.
+            bool v6 = ip.AddressFamily == AddressFamily.InterNetworkV6;
+            _udp = new UdpClient(ip.AddressFamily);
+            if (v6) _udp.Client.DualMode = true;
+            _udp.Client.Bind(new IPEndPoint(v6 ? IPAddress.IPv6Any : IPAddress.Any, 0));
             LocalPort = ((IPEndPoint)_udp.Client.LocalEndPoint).Port;
             _running = true;
             _rxThread = new Thread(RxLoop); _rxThread.IsBackground = true; _rxThread.Start();
@@ -276,7 +281,8 @@ namespace GarraLio
                     // Datagrams under 4 bytes can't hold a type field and are dropped.
                     if (data == null || data.Length < 4) continue;
 
-                    if (recvEp.Address.Equals(IPAddress.Loopback))
+                    // On an IPv6 socket the client's 127.0.0.1 arrives as ::ffff:127.0.0.1.
+                    if ((recvEp.Address.IsIPv4MappedToIPv6 ? recvEp.Address.MapToIPv4() : recvEp.Address).Equals(IPAddress.Loopback))
                     {
                         _clientEp = recvEp;
                         HandleOutbound(data, serverEp);

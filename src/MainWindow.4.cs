@@ -297,6 +297,8 @@ namespace GarraLio
                     Width = Math.Max(4, (capped / 100.0) * 160)
                 };
                 barBg.Child = barFg;
+                // The fill follows the track's width once it is laid out, as the card stretches.
+                barBg.SizeChanged += (s, e) => barFg.Width = Math.Max(4, (capped / 100.0) * barBg.ActualWidth);
                 qp.Children.Add(barBg);
                 
                 TextBlock qFoot = new TextBlock

@@ -315,14 +315,14 @@ namespace GarraLio
                         // appending, so one final line may push it slightly past the cap.
                         if (coreLog.Length < 8192) coreLog.AppendLine(ev.Data);
                         // Readiness is watched only on stdout and only for OpenVPN. Any of these
-                        // markers ends the startup wait early.
+                        // markers ends the startup wait early. ROUTE_GATEWAY is not one of them:
+                        // OpenVPN logs it at startup, before the tunnel is up.
                         if (isOpenVpn && !ovpnReady)
                         {
                             string up = ev.Data.ToUpperInvariant();
                             if (up.Contains("INITIALIZATION SEQUENCE COMPLETED") ||
                                 (up.Contains("TUN/TAP DEVICE") && up.Contains("OPENED")) ||
-                                up.Contains("ADD_ROUTE") ||
-                                up.Contains("ROUTE_GATEWAY"))
+                                up.Contains("ADD_ROUTE"))
                             {
                                 ovpnReady = true;
                             }

@@ -146,10 +146,10 @@ public partial class MainWindow
         Grid.SetColumn(socksLbl, 1);
         socksGrid.Children.Add(socksLbl);
         _txtSocksPort = new TextBox { Text = _settings.SocksPort.ToString(), Width = 80, Height = 26, Background = ThemeManager.WindowBg, BorderBrush = ThemeManager.CardBorder, BorderThickness = new Thickness(1), Foreground = ThemeManager.TextPrimary, FontWeight = FontWeights.Bold, TextAlignment = TextAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
-        // Runs on every keystroke, and any text that parses as an int is stored and saved. Typing
-        // 10808 stores 1, 10, 108, 1080 and then 10808 in turn. Non-numeric or empty text leaves
-        // the previous port unchanged.
-        _txtSocksPort.TextChanged += (s, e) => { if (int.TryParse(_txtSocksPort.Text, out int p)) { _settings.SocksPort = p; SaveSettings(); } };
+        // Runs on every keystroke, and any text that parses as a port from 1 to 65535 is stored
+        // and saved. Typing 10808 stores 1, 10, 108, 1080 and then 10808 in turn. Other text
+        // leaves the previous port unchanged.
+        _txtSocksPort.TextChanged += (s, e) => { if (int.TryParse(_txtSocksPort.Text, out int p) && p is >= 1 and <= 65535) { _settings.SocksPort = p; SaveSettings(); } };
         Grid.SetColumn(_txtSocksPort, 2);
         socksGrid.Children.Add(_txtSocksPort);
         netStack.Children.Add(socksGrid);
@@ -163,10 +163,10 @@ public partial class MainWindow
         Grid.SetColumn(httpLbl, 1);
         httpGrid.Children.Add(httpLbl);
         _txtHttpPort = new TextBox { Text = _settings.HttpPort.ToString(), Width = 80, Height = 26, Background = ThemeManager.WindowBg, BorderBrush = ThemeManager.CardBorder, BorderThickness = new Thickness(1), Foreground = ThemeManager.TextPrimary, FontWeight = FontWeights.Bold, TextAlignment = TextAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
-        // Same per-keystroke rule as the SOCKS port: any parsed int is stored and saved, anything
-        // else keeps the previous value. The system proxy toggle below builds its address from
-        // this port.
-        _txtHttpPort.TextChanged += (s, e) => { if (int.TryParse(_txtHttpPort.Text, out int p)) { _settings.HttpPort = p; SaveSettings(); } };
+        // Same per-keystroke rule as the SOCKS port: a port from 1 to 65535 is stored and saved,
+        // anything else keeps the previous value. The system proxy toggle below builds its
+        // address from this port.
+        _txtHttpPort.TextChanged += (s, e) => { if (int.TryParse(_txtHttpPort.Text, out int p) && p is >= 1 and <= 65535) { _settings.HttpPort = p; SaveSettings(); } };
         Grid.SetColumn(_txtHttpPort, 2);
         httpGrid.Children.Add(_txtHttpPort);
         netStack.Children.Add(httpGrid);
@@ -391,9 +391,10 @@ public partial class MainWindow
         var copyBtn = CreateActionButton("📋 Copy ID", Color.FromRgb(124, 77, 255), 90, 28);
         copyBtn.Click += (s, e) =>
         {
-            // The Clipboard can throw if another process is holding it open. Nothing here catches
-            // that, so any exception propagates out of the click handler.
-            Clipboard.SetText(myDevId);
+            // The Clipboard throws while another process holds it open; that is shown, not let
+            // out of the click handler.
+            try { Clipboard.SetText(myDevId); }
+            catch (Exception ex) { MessageBox.Show("Could not copy: " + ex.Message, "Nitro Device ID"); return; }
             MessageBox.Show("Device ID copied to clipboard!\n\n" + myDevId, "Nitro Device ID");
         };
         Grid.SetColumn(copyBtn, 2);

@@ -149,16 +149,24 @@ namespace GarraLio
             Button btnCopy = CreateActionButton("📋 Copy Link", Color.FromRgb(124, 77, 255), 100, 32);
             btnCopy.Click += (s, e) =>
             {
-                Clipboard.SetText(link);
-                MessageBox.Show("Link copied to clipboard!", "GarraLio");
+                try
+                {
+                    Clipboard.SetText(link);
+                    MessageBox.Show("Link copied to clipboard!", "GarraLio");
+                }
+                catch (Exception ex) { MessageBox.Show("Could not copy: " + ex.Message, "GarraLio"); }
             };
             pActions.Children.Add(btnCopy);
 
             Button btnJson = CreateActionButton("🧾 Copy JSON", Color.FromRgb(37, 99, 235), 104, 32);
             btnJson.Click += (s, e) =>
             {
-                Clipboard.SetText(c.GenerateV2RayJson());
-                MessageBox.Show("Core JSON copied to clipboard!", "GarraLio");
+                try
+                {
+                    Clipboard.SetText(c.GenerateV2RayJson());
+                    MessageBox.Show("Core JSON copied to clipboard!", "GarraLio");
+                }
+                catch (Exception ex) { MessageBox.Show("Could not copy: " + ex.Message, "GarraLio"); }
             };
             pActions.Children.Add(btnJson);
 

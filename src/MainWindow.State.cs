@@ -139,6 +139,7 @@ namespace GarraLio
             {
                 string[] files = (string[])e.Data.GetData(System.Windows.DataFormats.FileDrop);
                 List<VpnConfig> importedList = new List<VpnConfig>();
+                List<string> failed = new List<string>();
 
                 foreach (string file in files)
                 {
@@ -206,10 +207,13 @@ namespace GarraLio
                             }
                         }
                     }
-                    catch { }
+                    catch (Exception ex) { failed.Add(Path.GetFileName(file) + ": " + ex.Message); }
                 }
 
-                // With nothing imported, no save, refresh or message takes place.
+                // A file that could not be read or parsed is named, even when the others imported.
+                if (failed.Count > 0) MessageBox.Show("These files could not be imported:\n" + string.Join("\n", failed), "GarraLio");
+
+                // With nothing imported, no save, refresh or import message takes place.
                 if (importedList.Count > 0)
                 {
                     if (_activeConfig == null && _configs.Count > 0)
@@ -330,15 +334,20 @@ namespace GarraLio
             if (MessageBox.Show($"Are you sure you want to delete {selected.Count} selected configuration(s)?", "Confirm Bulk Delete", MessageBoxButton.YesNo) == MessageBoxResult.Yes)
             {
                 _configs.RemoveAll(c => c.IsSelected);
-                // When the active config is deleted, the first remaining config takes its place,
-                // or null if the list is now empty. Only IsActive is set, without going through
-                // SetActiveConfig.
+                // When the active config is deleted, the first remaining config takes its place
+                // through SetActiveConfig, so the dashboard shows it. With the list now empty the
+                // active-server labels are reset as ClearAllConfigs resets them.
                 if (_activeConfig != null && selected.Contains(_activeConfig))
                 {
                     _activeConfig = _configs.Count > 0 ? _configs[0] : null;
                     if (_activeConfig != null)
                     {
-                        _activeConfig.IsActive = true;
+                        SetActiveConfig(_activeConfig);
+                    }
+                    else
+                    {
+                        _lblActiveServerName.Text = "None selected";
+                        _lblActiveServerDetails.Text = "Host: -- | Port: --";
                     }
                 }
                 SaveConfigs();

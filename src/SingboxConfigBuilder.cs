@@ -71,7 +71,7 @@ namespace GarraLio
                         int atIdx = authPart.IndexOf('@');
                         if (atIdx >= 0)
                         {
-                            pass = authPart.Substring(0, atIdx);
+                            pass = Uri.UnescapeDataString(authPart.Substring(0, atIdx));
                             authPart = authPart.Substring(atIdx + 1);
                         }
                         
@@ -117,11 +117,12 @@ namespace GarraLio
                     if (atIdx >= 0)
                     {
                         string userInfo = authPart.Substring(0, atIdx);
-                        // The text before '@' is split as uuid:password, e.g. "abc:xyz" gives uuid
-                        // "abc" and password "xyz"; a missing ':' leaves the password empty.
-                        string[] parts = userInfo.Split(':');
-                        uuid = parts[0];
-                        if (parts.Length > 1) pass = parts[1];
+                        // The text before '@' is split at its first ':' as uuid:password, e.g.
+                        // "abc:x:yz" gives uuid "abc" and password "x:yz"; a missing ':' leaves the
+                        // password empty. Both halves are percent-decoded.
+                        string[] parts = userInfo.Split(new[] { ':' }, 2);
+                        uuid = Uri.UnescapeDataString(parts[0]);
+                        if (parts.Length > 1) pass = Uri.UnescapeDataString(parts[1]);
                     }
                 } catch { }
                 

@@ -109,8 +109,8 @@ namespace GarraLio
                     string uuidSafe = !string.IsNullOrEmpty(uuid) ? uuid : "00000000-0000-0000-0000-000000000000";
                     string flow = queryParams.ContainsKey("flow") ? queryParams["flow"] : "";
                     string netType = queryParams.ContainsKey("type") ? queryParams["type"] : "tcp";
-                    // With no security parameter the link is treated as reality, not as plain TCP.
-                    string security = queryParams.ContainsKey("security") ? queryParams["security"] : "reality";
+                    // With no security parameter the link is plain, unencrypted transport.
+                    string security = queryParams.ContainsKey("security") ? queryParams["security"] : "none";
                     string pbk = queryParams.ContainsKey("pbk") ? queryParams["pbk"] : "";
                     string sid = queryParams.ContainsKey("sid") ? queryParams["sid"] : "";
                     // SNI falls back to the host parameter, then to the server address.
@@ -180,7 +180,8 @@ namespace GarraLio
 
                     try
                     {
-                        string b64 = rawUrl.Substring(8).Trim();
+                        // URL-safe Base64 is read too, as ConfigParser reads it on import.
+                        string b64 = rawUrl.Substring(8).Trim().Replace('-', '+').Replace('_', '/');
                         int mod4 = b64.Length % 4;
                         // Restores stripped Base64 padding. A length of 10 has 10 % 4 = 2, so "=="
                         // is added to reach 12.
@@ -195,12 +196,15 @@ namespace GarraLio
                         // 0, not back to Port.
                         if (dict.ContainsKey("port")) int.TryParse(dict["port"].ToString(), out serverPort);
                         if (dict.ContainsKey("id")) uuid = dict["id"].ToString();
+                        if (dict.ContainsKey("aid")) int.TryParse(dict["aid"].ToString(), out aid);
                         if (dict.ContainsKey("net")) netType = dict["net"].ToString();
                         // Any non-empty "tls" value turns TLS on; an empty string turns it off.
                         if (dict.ContainsKey("tls")) security = !string.IsNullOrEmpty(dict["tls"].ToString()) ? "tls" : "none";
                         if (dict.ContainsKey("sni")) sni = dict["sni"].ToString();
                     }
-                    catch { }
+                    // A link that can't be read is reported through the error JSON below, not
+                    // written out with the placeholder id.
+                    catch (Exception ex) { throw new FormatException("Invalid vmess link: " + ex.Message, ex); }
 
                     settings["vnext"] = new List<object> {
                         new Dictionary<string, object> {
@@ -239,7 +243,7 @@ namespace GarraLio
                     int schemeIdx = clean.IndexOf("://");
                     if (schemeIdx != -1 && atIdx > schemeIdx)
                     {
-                        password = clean.Substring(schemeIdx + 3, atIdx - (schemeIdx + 3));
+                        password = Uri.UnescapeDataString(clean.Substring(schemeIdx + 3, atIdx - (schemeIdx + 3)));
                     }
 
                     settings["servers"] = new List<object> {

@@ -84,12 +84,13 @@ namespace GarraLio
                             bool hasProxy = false;
                             var rawOutbounds = new List<object>();
 
-                            // Only the plural "outbounds" array is read. A configuration with only
-                            // the singular "outbound" passes the check above, but contributes no
-                            // outbounds here.
-                            if (root.ContainsKey("outbounds") && root["outbounds"] is System.Collections.IEnumerable)
+                            // A configuration with only the singular "outbound" has that object
+                            // read as a one-item list; it ends up in "outbounds" below.
+                            object pastedOutbounds = root.ContainsKey("outbounds") ? root["outbounds"] : null;
+                            if (pastedOutbounds == null && root.ContainsKey("outbound")) { pastedOutbounds = new List<object> { root["outbound"] }; root.Remove("outbound"); }
+                            if (pastedOutbounds is System.Collections.IEnumerable)
                             {
-                                foreach (var item in (System.Collections.IEnumerable)root["outbounds"])
+                                foreach (var item in (System.Collections.IEnumerable)pastedOutbounds)
                                 {
                                     if (item is Dictionary<string, object> rawOut)
                                     {
@@ -348,8 +349,8 @@ namespace GarraLio
 
             // 3.1 Основной ПРОКСИ-аутбаунд
             object proxyOut = BuildProxyOutbound(cfg, settings);
-            // The proxy outbound comes first in the list. The fragment outbound added below is not
-            // referenced by any rule here.
+            // The proxy outbound comes first in the list. The fragment outbound added below is
+            // reached through the proxy's dialerProxy, not through a rule.
             outbounds.Add(proxyOut);
 
             // 3.2 Прямой аутбаунд
@@ -758,6 +759,21 @@ namespace GarraLio
                 { "tag", "direct" },
                 { "protocol", "freedom" }
             });
+            // Entries built with TLS fragmentation dial through "fragment", as in Build.
+            if (settings != null && (settings.SpeedMode == "anti_censorship" || settings.EnableTlsFragment))
+            {
+                outbounds.Add(new Dictionary<string, object>
+                {
+                    { "tag", "fragment" },
+                    { "protocol", "freedom" },
+                    { "settings", new Dictionary<string, object> { { "fragment", new Dictionary<string, object>
+                        {
+                            { "packets", "tlshello" },
+                            { "length", !string.IsNullOrEmpty(settings.FragmentLength) ? settings.FragmentLength : "100-200" },
+                            { "interval", !string.IsNullOrEmpty(settings.FragmentInterval) ? settings.FragmentInterval : "10-20" }
+                        } } } }
+                });
+            }
 
             var dnsConfig = new Dictionary<string, object>();
             if (plainDnsHosts.Count > 0)
@@ -1130,14 +1146,9 @@ namespace GarraLio
                 }
 
                 if (isTurbo || settings.EnableTcpFastOpen) sockopt["tcpFastOpen"] = true;
-                if (isAntiCens)
-                {
-                    var fragment = new Dictionary<string, object>();
-                    fragment["packets"] = "1-3";
-                    fragment["length"] = !string.IsNullOrEmpty(settings.FragmentLength) ? settings.FragmentLength : "50-100";
-                    fragment["interval"] = !string.IsNullOrEmpty(settings.FragmentInterval) ? settings.FragmentInterval : "10-20";
-                    sockopt["fragment"] = fragment;
-                }
+                // Xray fragments only in a freedom outbound, so the proxy dials through the one
+                // tagged "fragment" that the full and batch configs add.
+                if (isAntiCens) sockopt["dialerProxy"] = "fragment";
                 streamSettings["sockopt"] = sockopt;
 
                 outbound["streamSettings"] = streamSettings;
@@ -1303,14 +1314,9 @@ namespace GarraLio
                     trojMux["enabled"] = false;
                     outbound["mux"] = trojMux;
                 }
-                if (isAntiCens)
-                {
-                    var fragment = new Dictionary<string, object>();
-                    fragment["packets"] = "1-3";
-                    fragment["length"] = !string.IsNullOrEmpty(settings.FragmentLength) ? settings.FragmentLength : "50-100";
-                    fragment["interval"] = !string.IsNullOrEmpty(settings.FragmentInterval) ? settings.FragmentInterval : "10-20";
-                    sockopt["fragment"] = fragment;
-                }
+                // Xray fragments only in a freedom outbound, so the proxy dials through the one
+                // tagged "fragment" that the full and batch configs add.
+                if (isAntiCens) sockopt["dialerProxy"] = "fragment";
                 streamSettings["sockopt"] = sockopt;
 
                 outbound["streamSettings"] = streamSettings;
@@ -1548,7 +1554,7 @@ namespace GarraLio
                     int atIdx = body.IndexOf('@');
                     if (atIdx >= 0)
                     {
-                        password = body.Substring(0, atIdx);
+                        password = Uri.UnescapeDataString(body.Substring(0, atIdx));
                         body = body.Substring(atIdx + 1);
                     }
                     int qIdx = body.IndexOf('?');

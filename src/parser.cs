@@ -218,7 +218,7 @@ namespace GarraLio
         /// <summary>
         /// Builds a vless or trojan URI from exported fields, accepting either the type name or the
         /// numeric codes 5 and 4. Missing fields fall back to port 443, tcp and security none. Only
-        /// path, host and the remarks fragment are percent-escaped.
+        /// the trojan password, path, host and the remarks fragment are percent-escaped.
         /// </summary>
         private static string ReconstructV2BoxUri(Dictionary<string, object> m)
         {
@@ -257,7 +257,7 @@ namespace GarraLio
                 if (!string.IsNullOrEmpty(sni)) q += $"&sni={sni}";
                 if (!string.IsNullOrEmpty(path)) q += $"&path={Uri.EscapeDataString(path)}";
                 if (!string.IsNullOrEmpty(hostStr)) q += $"&host={Uri.EscapeDataString(hostStr)}";
-                return $"trojan://{id}@{address}:{port}?{q}#{Uri.EscapeDataString(remarks)}";
+                return $"trojan://{Uri.EscapeDataString(id)}@{address}:{port}?{q}#{Uri.EscapeDataString(remarks)}";
             }
             return "";
         }

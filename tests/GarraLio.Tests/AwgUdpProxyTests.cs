@@ -31,17 +31,19 @@ namespace GarraLio.Tests
             return BitConverter.ToString(b).Replace("-", "").ToLowerInvariant();
         }
 
-        [Fact]
-        public void RelayDisguisesTheHandshakeAndRestoresTheReply()
+        [Theory]
+        [InlineData("127.0.0.2")]
+        [InlineData("::1")]
+        public void RelayDisguisesTheHandshakeAndRestoresTheReply(string serverAddress)
         {
             byte[] serverPub = Enumerable.Range(1, 32).Select(i => (byte)i).ToArray();
-            using (UdpClient server = new UdpClient(new IPEndPoint(IPAddress.Parse("127.0.0.2"), 0)))
+            using (UdpClient server = new UdpClient(new IPEndPoint(IPAddress.Parse(serverAddress), 0)))
             using (UdpClient client = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
             {
                 server.Client.ReceiveTimeout = 5000;
                 client.Client.ReceiveTimeout = 5000;
                 int serverPort = ((IPEndPoint)server.Client.LocalEndPoint).Port;
-                string link = "wireguard://cHJpdg%3D%3D@127.0.0.2:" + serverPort + "?publickey=" + Uri.EscapeDataString(Convert.ToBase64String(serverPub))
+                string link = "wireguard://cHJpdg%3D%3D@" + (serverAddress.Contains(":") ? "[" + serverAddress + "]" : serverAddress) + ":" + serverPort + "?publickey=" + Uri.EscapeDataString(Convert.ToBase64String(serverPub))
                             + "&jc=2&jmin=10&jmax=20&s1=15&s2=9&h1=1000-2000&h2=3000#awg";
                 try
                 {

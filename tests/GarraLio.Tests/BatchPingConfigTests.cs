@@ -30,6 +30,8 @@ namespace GarraLio.Tests
                 int index = int.Parse(inTag.Substring(4));
                 Assert.Equal(indexToPort[index], inbounds[inTag]["port"]);
                 Assert.Equal(index == 0 ? "vless" : "trojan", outbound["protocol"]);
+                // Fragmentation is on by default, so each entry dials through an outbound the batch holds.
+                Assert.Equal("freedom", outbounds[(string)Json.Obj(outbound, "streamSettings", "sockopt")["dialerProxy"]]["protocol"]);
             }
             Assert.Equal(2, Json.Arr(Json.Obj(root, "routing")["rules"]).Count);
         }
