@@ -24,7 +24,7 @@ typedef int32_t NTSTATUS;
 typedef struct { uint32_t magic; int gcm; } alg_handle;
 typedef struct { uint32_t magic; int gcm; int len; unsigned char secret[32]; } key_handle;
 
-/* The layout of BCRYPT_AUTHENTICATED_CIPHER_MODE_INFO, as parser.cs lays it out. */
+/* The layout of BCRYPT_AUTHENTICATED_CIPHER_MODE_INFO, as V2BoxCrypto.cs lays it out. */
 typedef struct {
     uint32_t cbSize;
     uint32_t dwInfoVersion;
