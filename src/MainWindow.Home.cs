@@ -71,7 +71,7 @@ namespace GarraLio
         }
 
         // -------------------------------------------------------------
-        // 4. HOME TAB BUILD (WITH ACTIVE SERVER NOTE)
+        // HOME TAB (WITH ACTIVE SERVER NOTE)
         // -------------------------------------------------------------
         private Grid BuildHomeGrid()
         {
@@ -168,7 +168,7 @@ namespace GarraLio
             cardActive.Child = activeGrid;
             leftStack.Children.Add(cardActive);
 
-            // ** DYNAMIC ACTIVE SERVER COMMENT / NOTE SECTION **
+            // ACTIVE SERVER NOTE
             _cardActiveNote = CreateCard(new Thickness(0, 10, 0, 0));
             // The note card's background and border are set here, after CreateCard, so these
             // values take priority over what CreateCard gave it.
@@ -209,11 +209,11 @@ namespace GarraLio
             contentCol.Children.Add(leftStack);
 
             // =========================================================
-            // RIGHT COLUMN: PROFESSIONAL MODES & LIVE METRICS
+            // RIGHT COLUMN: SPEED MODES & LIVE METRICS
             // =========================================================
             StackPanel rightStack = new StackPanel { Margin = new Thickness(6, 0, 0, 0) };
 
-            // 1. Proportional 4-Mode Profile Picker
+            // Speed mode picker
             Border cardModePicker = CreateCard(new Thickness(0, 0, 0, 14));
             cardModePicker.Padding = new Thickness(16, 14, 16, 14);
             StackPanel pickerStack = new StackPanel();
@@ -274,7 +274,7 @@ namespace GarraLio
 
             _lblSpeedModeText = new TextBlock { Text = "⚡ TURBO SPEED", Visibility = Visibility.Collapsed };
 
-            // 2. Live Metrics & Client Bound Ports Card
+            // Live metrics and inbound ports card
             Border cardMetrics = CreateCard(new Thickness(0, 0, 0, 0));
             cardMetrics.Padding = new Thickness(18, 16, 18, 16);
             StackPanel metricsInner = new StackPanel();
@@ -333,7 +333,7 @@ namespace GarraLio
         }
 
         // -------------------------------------------------------------
-        // VISUALS FOR PROPER 4-MODE CHIPS
+        // SPEED MODE CHIP VISUALS
         // -------------------------------------------------------------
         private void UpdateModeChipsVisual()
         {

@@ -22,7 +22,7 @@ public partial class MainWindow
         var scroll = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Margin = new Thickness(20, 16, 20, 20) };
         var stack = new StackPanel();
 
-        // 🌓 Section 1: Appearance & Interface
+        // 🌓 Appearance & Interface
         stack.Children.Add(new TextBlock { Text = "Appearance & Interface", FontSize = 12.5, FontWeight = FontWeights.Bold, Foreground = ThemeManager.TextSecondary, Margin = new Thickness(4, 0, 0, 8) });
         var appearanceCard = CreateCard(new Thickness(0, 0, 0, 14));
         appearanceCard.Padding = new Thickness(18, 14, 18, 14);
@@ -45,7 +45,8 @@ public partial class MainWindow
         _cmbTheme.SelectionChanged += (s, e) =>
         {
             // Index positions must stay in step with the Items order above: 0 Light, 1 Dark, 2
-            // System. The stored strings are lowercase, matching what line 37 reads back.
+            // System. The stored strings are lowercase, matching what the SelectedIndex mapping
+            // above reads back.
             if (_cmbTheme.SelectedIndex == 1) _settings.Theme = "dark";
             else if (_cmbTheme.SelectedIndex == 2) _settings.Theme = "system";
             else _settings.Theme = "light";
@@ -59,7 +60,7 @@ public partial class MainWindow
         appearanceCard.Child = themeGrid;
         stack.Children.Add(appearanceCard);
 
-        // 🚀 Section 2: Core Engine & Performance
+        // 🚀 Core Engine & Performance
         stack.Children.Add(new TextBlock { Text = "Core Engine & Performance", FontSize = 12.5, FontWeight = FontWeights.Bold, Foreground = ThemeManager.TextSecondary, Margin = new Thickness(4, 6, 0, 8) });
         var perfCard = CreateCard(new Thickness(0, 0, 0, 14));
         var perfStack = new StackPanel { Margin = new Thickness(18, 14, 18, 14) };
@@ -106,7 +107,7 @@ public partial class MainWindow
         perfCard.Child = perfStack;
         stack.Children.Add(perfCard);
 
-        // 📶 Section 3: Network & Inbounds
+        // 📶 Network & Inbounds
         stack.Children.Add(new TextBlock { Text = "Network & Inbound Ports", FontSize = 12.5, FontWeight = FontWeights.Bold, Foreground = ThemeManager.TextSecondary, Margin = new Thickness(4, 6, 0, 8) });
         var netCard = CreateCard(new Thickness(0, 0, 0, 14));
         var netStack = new StackPanel { Margin = new Thickness(18, 14, 18, 14) };
@@ -175,7 +176,7 @@ public partial class MainWindow
         netCard.Child = netStack;
         stack.Children.Add(netCard);
 
-        // 🌍 Section 4: DNS Configuration
+        // 🌍 DNS Configuration
         stack.Children.Add(new TextBlock { Text = "DNS Configuration", FontSize = 12.5, FontWeight = FontWeights.Bold, Foreground = ThemeManager.TextSecondary, Margin = new Thickness(4, 6, 0, 8) });
         var dnsCard = CreateCard(new Thickness(0, 0, 0, 14));
         var dnsStack = new StackPanel { Margin = new Thickness(18, 14, 18, 14) };
@@ -220,7 +221,7 @@ public partial class MainWindow
         dnsCard.Child = dnsStack;
         stack.Children.Add(dnsCard);
 
-        // 🛡️ Section 5: Routing Rules
+        // 🛡️ Routing Rules
         stack.Children.Add(new TextBlock { Text = "Routing Rules", FontSize = 12.5, FontWeight = FontWeights.Bold, Foreground = ThemeManager.TextSecondary, Margin = new Thickness(4, 6, 0, 8) });
         var routeCard = CreateCard(new Thickness(0, 0, 0, 14));
         var routeStack = new StackPanel { Margin = new Thickness(18, 14, 18, 14) };
@@ -290,7 +291,7 @@ public partial class MainWindow
         routeCard.Child = routeStack;
         stack.Children.Add(routeCard);
 
-        // 🔯 Section 6: Advanced Stealth & Censorship Evasion
+        // 🔯 Advanced Stealth & Censorship Evasion
         stack.Children.Add(new TextBlock { Text = "Extreme Censorship Bypass", FontSize = 12.5, FontWeight = FontWeights.Bold, Foreground = ThemeManager.TextSecondary, Margin = new Thickness(4, 6, 0, 8) });
         var sniCard = CreateCard(new Thickness(0, 0, 0, 14));
         var sniStack = new StackPanel { Margin = new Thickness(18, 14, 18, 14) };
@@ -303,7 +304,7 @@ public partial class MainWindow
         sniCard.Child = sniStack;
         stack.Children.Add(sniCard);
 
-        // 🔗 Section 7: Multiplexing (Mux) & Sniffing
+        // 🔗 Multiplexing (Mux) & Sniffing
         stack.Children.Add(new TextBlock { Text = "Multiplexing & Sniffing", FontSize = 12.5, FontWeight = FontWeights.Bold, Foreground = ThemeManager.TextSecondary, Margin = new Thickness(4, 6, 0, 8) });
         var muxCard = CreateCard(new Thickness(0, 0, 0, 14));
         var muxStack = new StackPanel { Margin = new Thickness(18, 14, 18, 14) };
@@ -315,7 +316,7 @@ public partial class MainWindow
         muxCard.Child = muxStack;
         stack.Children.Add(muxCard);
 
-        // 🖥️ Section 8: Windows System Integration
+        // 🖥️ Windows System Integration
         stack.Children.Add(new TextBlock { Text = "Windows System Integration", FontSize = 12.5, FontWeight = FontWeights.Bold, Foreground = ThemeManager.TextSecondary, Margin = new Thickness(4, 6, 0, 8) });
         var winCard = CreateCard(new Thickness(0, 0, 0, 14));
         var winStack = new StackPanel { Margin = new Thickness(18, 14, 18, 14) };
@@ -336,7 +337,7 @@ public partial class MainWindow
         winCard.Child = winStack;
         stack.Children.Add(winCard);
 
-        // 📋 Section 9: Core Diagnostics & Logging
+        // 📋 Core Diagnostics & Logging
         stack.Children.Add(new TextBlock { Text = "Core Diagnostics & Logging", FontSize = 12.5, FontWeight = FontWeights.Bold, Foreground = ThemeManager.TextSecondary, Margin = new Thickness(4, 6, 0, 8) });
         var logCard = CreateCard(new Thickness(0, 0, 0, 14));
         logCard.Padding = new Thickness(18, 14, 18, 14);
@@ -365,7 +366,7 @@ public partial class MainWindow
         logCard.Child = logGrid;
         stack.Children.Add(logCard);
 
-        // 🆔 Section 10: Device Identity & Security
+        // 🆔 Device Identity & Security
         stack.Children.Add(new TextBlock { Text = "Device Security & Identity", FontSize = 12.5, FontWeight = FontWeights.Bold, Foreground = ThemeManager.TextSecondary, Margin = new Thickness(4, 6, 0, 8) });
         var secCard = CreateCard(new Thickness(0, 0, 0, 14));
         secCard.Padding = new Thickness(18, 14, 18, 14);

@@ -259,7 +259,7 @@ namespace GarraLio
             rootGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             rootGrid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
 
-            // --- CUSTOM BRANDED PREMIUM TITLE BAR ---
+            // --- TITLE BAR ---
             Border titleBar = new Border
             {
                 Background = new LinearGradientBrush(Color.FromRgb(109, 40, 217), Color.FromRgb(124, 77, 255), new Point(0, 0), new Point(1, 0)),

@@ -172,7 +172,7 @@ namespace GarraLio
                             // replaced, which drops non-dictionary entries.
                             if (rawOutbounds.Count > 0) root["outbounds"] = rawOutbounds;
 
-                            // ─── Секция DNS ───
+                            // ─── DNS section ───
                             var dnsObj = new Dictionary<string, object>();
                             var servers = new List<string>();
                             if (!string.IsNullOrEmpty(settings.PrimaryDns))
@@ -252,7 +252,7 @@ namespace GarraLio
                             rawRouting["rules"] = rawRules;
                             root["routing"] = rawRouting;
 
-                            // ─── Секция policy ───
+                            // ─── Policy section ───
                             var levelDefaults = new Dictionary<string, object>
                             {
                                 { "handshake", 4 },
@@ -292,7 +292,7 @@ namespace GarraLio
                 }
                 catch
                 {
-                    // падаем в сборку своих настроек
+                    // Falls through to the build from the settings.
                 }
             }
 
@@ -304,7 +304,7 @@ namespace GarraLio
             };
             config.Add("log", log);
 
-            // 2. INBOUNDS
+            // Inbounds
             var inbounds = new List<object>();
             // One sniffing dictionary is shared by both inbounds, so it serializes identically in
             // each.
@@ -344,16 +344,16 @@ namespace GarraLio
 
             config.Add("inbounds", inbounds);
 
-            // 3. OUTBOUNDS
+            // Outbounds
             var outbounds = new List<object>();
 
-            // 3.1 Основной ПРОКСИ-аутбаунд
+            // Main proxy outbound
             object proxyOut = BuildProxyOutbound(cfg, settings);
             // The proxy outbound comes first in the list. The fragment outbound added below is
             // reached through the proxy's dialerProxy, not through a rule.
             outbounds.Add(proxyOut);
 
-            // 3.2 Прямой аутбаунд
+            // Direct outbound
             outbounds.Add(new Dictionary<string, object>
             {
                 { "tag", "direct" },
@@ -365,14 +365,14 @@ namespace GarraLio
                 }
             });
 
-            // 3.3 Блокирующий аутбаунд
+            // Blocking outbound
             outbounds.Add(new Dictionary<string, object>
             {
                 { "tag", "block" },
                 { "protocol", "blackhole" }
             });
 
-            // 3.4 Модуль анти-фильтра (TLS фрагментация)
+            // Anti-filtering (TLS fragmentation)
             if (settings.SpeedMode == "anti_censorship" || settings.EnableTlsFragment)
             {
                 var fragmentOut = new Dictionary<string, object>
@@ -396,7 +396,7 @@ namespace GarraLio
 
             config.Add("outbounds", outbounds);
 
-            // 4. POLICY
+            // Policy
             var policy = new Dictionary<string, object>();
             var levels = new Dictionary<string, object>();
             var level0 = new Dictionary<string, object>();
@@ -440,7 +440,7 @@ namespace GarraLio
 
             config.Add("policy", policy);
 
-            // 5. DNS-резолвинг
+            // DNS resolution
             var dns = new Dictionary<string, object>();
             var plainDnsHosts = new Dictionary<string, object>();
             // This must run before the DNS servers are added, because it both fills dns.hosts and
@@ -473,7 +473,7 @@ namespace GarraLio
             dns["queryStrategy"] = ipv6Enabled ? "UseIP" : "UseIPv4";
             config.Add("dns", dns);
 
-            // 6. Маршрутизация
+            // Routing
             var routing = new Dictionary<string, object>
             {
                 { "domainStrategy", !string.IsNullOrEmpty(settings.DomainStrategy) ? settings.DomainStrategy : "AsIs" }
@@ -804,15 +804,15 @@ namespace GarraLio
         private static string CleanXrayJson(string json)
         {
             if (string.IsNullOrEmpty(json)) return json;
-            // Заменяем все регистры geosite:iran, geosite:ir на рабочий domain:ir
+            // geosite:ir, geosite:iran and geosite:category-ir, in any letter case, become domain:ir
             json = Regex.Replace(json, @"(?i)""geosite\s*:\s*(ir|iran|category-ir)""", "\"domain:ir\"");
             json = Regex.Replace(json, @"(?i)'geosite\s*:\s*(ir|iran|category-ir)'", "'domain:ir'");
             
-            // Удаляем ключи allowInsecure
+            // allowInsecure keys are removed
             json = Regex.Replace(json, @"(?i)""allowInsecure""\s*:\s*(true|false)\s*,?", "");
             json = Regex.Replace(json, @"(?i),?\s*""allowInsecure""\s*:\s*(true|false)", "");
             
-            // Убираем конечные запятые перед закрывающими скобками (] или })
+            // Trailing commas before a closing bracket (] or }) are removed
             json = Regex.Replace(json, @",\s*([\]}])", "$1");
             
             return json;
@@ -835,7 +835,7 @@ namespace GarraLio
             string rawUrl = (cfg.RawUrl ?? "").Trim();
             string protocol = (cfg.Protocol ?? "").Trim();
 
-            // ─── 1. КАСТОМНЫЙ JSON (Imported or Auto-Detected) ───
+            // ─── CUSTOM JSON (Imported or Auto-Detected) ───
             if (rawUrl.StartsWith("{") || (protocol == "NPV" && !rawUrl.Contains("://")))
             {
                 try
@@ -858,7 +858,7 @@ namespace GarraLio
 
                     if (innerXray != null)
                     {
-                        // Внутреннее раскрытие обертки NPV
+                        // Unwraps the config inside an NPV wrapper
                         if (innerXray.ContainsKey("V2rayConfig"))
                         {
                             var innerPayload = innerXray["V2rayConfig"];
@@ -901,7 +901,7 @@ namespace GarraLio
                 catch { }
             }
 
-            // ─── 2. VLESS ───
+            // ─── VLESS ───
             if (protocol.Equals("VLESS", StringComparison.OrdinalIgnoreCase) || rawUrl.StartsWith("vless://", StringComparison.OrdinalIgnoreCase))
             {
                 outbound["protocol"] = "vless";
@@ -998,7 +998,6 @@ namespace GarraLio
                 // An http transport is normalised to h2, which writes httpSettings below.
                 if (network == "http") network = "h2";
                 
-                // Fix inconsistency: if Reality is declared but key is missing/empty, fallback to standard TLS or none
                 if (streamSecurity == "reality" && string.IsNullOrEmpty(realityPk))
                 {
                     // Reality without a public key cannot be used. It is downgraded to TLS when
@@ -1154,7 +1153,7 @@ namespace GarraLio
                 outbound["streamSettings"] = streamSettings;
                 return outbound;
             }
-            // ─── 3. TROJAN ───
+            // ─── TROJAN ───
             if (protocol.Equals("Trojan", StringComparison.OrdinalIgnoreCase) || rawUrl.StartsWith("trojan://", StringComparison.OrdinalIgnoreCase))
             {
                 outbound["protocol"] = "trojan";
@@ -1322,7 +1321,7 @@ namespace GarraLio
                 outbound["streamSettings"] = streamSettings;
                 return outbound;
             }
-            // ─── 4. VMESS ───
+            // ─── VMESS ───
             if (protocol.Equals("VMess", StringComparison.OrdinalIgnoreCase) || rawUrl.StartsWith("vmess://", StringComparison.OrdinalIgnoreCase))
             {
                 outbound["protocol"] = "vmess";
@@ -1462,7 +1461,7 @@ namespace GarraLio
                 outbound["streamSettings"] = streamSettings;
                 return outbound;
             }
-            // ─── 5. SHADOWSOCKS ───
+            // ─── SHADOWSOCKS ───
             if (protocol.Equals("Shadowsocks", StringComparison.OrdinalIgnoreCase) || rawUrl.StartsWith("ss://", StringComparison.OrdinalIgnoreCase))
             {
                 outbound["protocol"] = "shadowsocks";
@@ -1530,7 +1529,7 @@ namespace GarraLio
                 return outbound;
             }
 
-            // ─── 6. HYSTERIA2 ───
+            // ─── HYSTERIA2 ───
             if (protocol.Equals("Hysteria2", StringComparison.OrdinalIgnoreCase) || rawUrl.StartsWith("hysteria2://", StringComparison.OrdinalIgnoreCase) || rawUrl.StartsWith("hy2://", StringComparison.OrdinalIgnoreCase))
             {
                 outbound["protocol"] = "hysteria2";
@@ -1589,7 +1588,7 @@ namespace GarraLio
                 outbound["streamSettings"] = streamSettings;
                 return outbound;
             }
-            // ─── 7. WIREGUARD ───
+            // ─── WIREGUARD ───
             if (protocol.Equals("WireGuard", StringComparison.OrdinalIgnoreCase) || 
                 rawUrl.StartsWith("wireguard://", StringComparison.OrdinalIgnoreCase) || 
                 rawUrl.StartsWith("wg://", StringComparison.OrdinalIgnoreCase))
@@ -1816,7 +1815,7 @@ namespace GarraLio
                 outbound["settings"] = wgw;
                 return outbound;
             }
-            // ─── 8. OPENVPN ───
+            // ─── OPENVPN ───
             if (protocol.Equals("OpenVPN", StringComparison.OrdinalIgnoreCase))
             {
                 outbound["protocol"] = "freedom";
