@@ -80,15 +80,15 @@ namespace GarraLio
             for (int i = 0; i < 10; i++)
             {
                 // Column rounds
-                QR(ref workingState[0], ref workingState[4], ref workingState[8], ref workingState[12]);
-                QR(ref workingState[1], ref workingState[5], ref workingState[9], ref workingState[13]);
-                QR(ref workingState[2], ref workingState[6], ref workingState[10], ref workingState[14]);
-                QR(ref workingState[3], ref workingState[7], ref workingState[11], ref workingState[15]);
+                QuarterRound(ref workingState[0], ref workingState[4], ref workingState[8], ref workingState[12]);
+                QuarterRound(ref workingState[1], ref workingState[5], ref workingState[9], ref workingState[13]);
+                QuarterRound(ref workingState[2], ref workingState[6], ref workingState[10], ref workingState[14]);
+                QuarterRound(ref workingState[3], ref workingState[7], ref workingState[11], ref workingState[15]);
                 // Diagonal rounds
-                QR(ref workingState[0], ref workingState[5], ref workingState[10], ref workingState[15]);
-                QR(ref workingState[1], ref workingState[6], ref workingState[11], ref workingState[12]);
-                QR(ref workingState[2], ref workingState[7], ref workingState[8], ref workingState[13]);
-                QR(ref workingState[3], ref workingState[4], ref workingState[9], ref workingState[14]);
+                QuarterRound(ref workingState[0], ref workingState[5], ref workingState[10], ref workingState[15]);
+                QuarterRound(ref workingState[1], ref workingState[6], ref workingState[11], ref workingState[12]);
+                QuarterRound(ref workingState[2], ref workingState[7], ref workingState[8], ref workingState[13]);
+                QuarterRound(ref workingState[3], ref workingState[4], ref workingState[9], ref workingState[14]);
             }
 
             for (int i = 0; i < 16; i++)
@@ -103,7 +103,7 @@ namespace GarraLio
             }
         }
 
-        private static void QR(ref uint a, ref uint b, ref uint c, ref uint d)
+        private static void QuarterRound(ref uint a, ref uint b, ref uint c, ref uint d)
         {
             a += b; d ^= a; d = (d << 16) | (d >> 16);
             c += d; b ^= c; b = (b << 12) | (b >> 20);

@@ -94,16 +94,16 @@ public partial class MainWindow
         modeGrid.Children.Add(_cmbSpeedMode);
         perfStack.Children.Add(modeGrid);
 
-        var animRow = new Grid();
-        animRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        animRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        animRow.Children.Add(new TextBlock { Text = "Core Engine Architecture", FontSize = 13, FontWeight = FontWeights.Medium, Foreground = ThemeManager.TextPrimary, VerticalAlignment = VerticalAlignment.Center });
+        var engineRow = new Grid();
+        engineRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        engineRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        engineRow.Children.Add(new TextBlock { Text = "Core Engine Architecture", FontSize = 13, FontWeight = FontWeights.Medium, Foreground = ThemeManager.TextPrimary, VerticalAlignment = VerticalAlignment.Center });
         // The chip's background is chosen from ThemeManager.IsDark once, when the grid is built.
         // The border and text purple are the same in both themes.
         var autoChip = new Border { Background = ThemeManager.IsDark ? new SolidColorBrush(Color.FromRgb(45, 35, 75)) : new SolidColorBrush(Color.FromRgb(243, 232, 255)), BorderBrush = new SolidColorBrush(Color.FromRgb(147, 51, 234)), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8), Padding = new Thickness(10, 4, 10, 4), Child = new TextBlock { Text = "⚡ Automatic (Hybrid Xray & Sing-Box)", FontSize = 11, FontWeight = FontWeights.Bold, Foreground = new SolidColorBrush(Color.FromRgb(147, 51, 234)), VerticalAlignment = VerticalAlignment.Center } };
         Grid.SetColumn(autoChip, 1);
-        animRow.Children.Add(autoChip);
-        perfStack.Children.Add(animRow);
+        engineRow.Children.Add(autoChip);
+        perfStack.Children.Add(engineRow);
         perfCard.Child = perfStack;
         stack.Children.Add(perfCard);
 

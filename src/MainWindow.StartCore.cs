@@ -62,13 +62,13 @@ namespace GarraLio
                 }
 
                 bool needsSingbox = _activeConfig.Protocol == "Hysteria2" || _activeConfig.Protocol == "TUIC";
-                bool isOpenVpnProc = _activeConfig.Protocol == "OpenVPN";
+                bool isOpenVpn = _activeConfig.Protocol == "OpenVPN";
                 ProcessStartInfo startInfo = new ProcessStartInfo();
                 // Any running AwgUdpProxy is stopped before the new core starts, whichever
                 // protocol is chosen.
                 AwgUdpProxy.StopActive();
 
-                if (isOpenVpnProc)
+                if (isOpenVpn)
                 {
                     if (!File.Exists(_openvpnExePath))
                     {
@@ -300,7 +300,6 @@ namespace GarraLio
                 startInfo.RedirectStandardError = true;
 
                 StringBuilder coreLog = new StringBuilder();
-                bool isOpenVpn = isOpenVpnProc;
                 bool ovpnReady = false;
 
                 _coreProcess = new Process();
@@ -387,7 +386,6 @@ namespace GarraLio
                     _uptimeTimer.Start();
 
                     _lblHomeStatus.Text = "Connected";
-                    _lblHomeStatus.Foreground = new SolidColorBrush(Color.FromRgb(22, 163, 74));
                     _ringPower.Fill = new SolidColorBrush(Color.FromRgb(220, 252, 231));
                     _lblHomeStatus.Foreground = new SolidColorBrush(Color.FromRgb(34, 197, 94));
                     _lblHomeSub.Text = isOpenVpn ? "OpenVPN Native Tunnel Active" : "Encrypted Tunnel Active";

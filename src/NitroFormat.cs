@@ -221,9 +221,9 @@ namespace GarraLio
                     }
                 }
                 
-                string eventsJson = System.Text.Encoding.UTF8.GetString(decryptedBytes);
+                string configsJson = System.Text.Encoding.UTF8.GetString(decryptedBytes);
                 var serializer = new System.Web.Script.Serialization.JavaScriptSerializer { MaxJsonLength = int.MaxValue };
-                configsRaw = serializer.Deserialize<List<object>>(eventsJson);
+                configsRaw = serializer.Deserialize<List<object>>(configsJson);
             }
 
             if (configsRaw == null) return results;

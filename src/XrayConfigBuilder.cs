@@ -116,14 +116,11 @@ namespace GarraLio
                                             hasDirectTag = true;
                                             if (string.IsNullOrEmpty(tag))
                                                 rawOut["tag"] = "direct";
-                                            // The variable named streamOut actually holds the
-                                            // outbound's "settings" object, not its
-                                            // streamSettings.
-                                            var streamOut = rawOut.ContainsKey("settings") && rawOut["settings"] is Dictionary<string, object>
+                                            var freedomSettings = rawOut.ContainsKey("settings") && rawOut["settings"] is Dictionary<string, object>
                                                 ? (Dictionary<string, object>)rawOut["settings"] 
                                                 : new Dictionary<string, object>();
-                                            streamOut["domainStrategy"] = ipv6Enabled ? "UseIP" : "UseIPv4";
-                                            rawOut["settings"] = streamOut;
+                                            freedomSettings["domainStrategy"] = ipv6Enabled ? "UseIP" : "UseIPv4";
+                                            rawOut["settings"] = freedomSettings;
                                         }
                                         else if (protocol == "blackhole" || tag == "block" || tag == "blocked")
                                         {
@@ -905,7 +902,7 @@ namespace GarraLio
             if (protocol.Equals("VLESS", StringComparison.OrdinalIgnoreCase) || rawUrl.StartsWith("vless://", StringComparison.OrdinalIgnoreCase))
             {
                 outbound["protocol"] = "vless";
-                var vnext = new Dictionary<string, object>();
+                var vlessSettings = new Dictionary<string, object>();
                 var servers = new List<object>();
                 var server = new Dictionary<string, object>();
 
@@ -1023,8 +1020,8 @@ namespace GarraLio
                 users.Add(user);
                 server["users"] = users;
                 servers.Add(server);
-                vnext["vnext"] = servers;
-                outbound["settings"] = vnext;
+                vlessSettings["vnext"] = servers;
+                outbound["settings"] = vlessSettings;
 
                 var streamSettings = new Dictionary<string, object>();
                 streamSettings["network"] = network;
@@ -1157,7 +1154,7 @@ namespace GarraLio
             if (protocol.Equals("Trojan", StringComparison.OrdinalIgnoreCase) || rawUrl.StartsWith("trojan://", StringComparison.OrdinalIgnoreCase))
             {
                 outbound["protocol"] = "trojan";
-                var psWrap = new Dictionary<string, object>();
+                var trojanSettings = new Dictionary<string, object>();
                 var servers = new List<object>();
                 var server = new Dictionary<string, object>();
 
@@ -1236,8 +1233,8 @@ namespace GarraLio
                 }
 
                 servers.Add(server);
-                psWrap["servers"] = servers;
-                outbound["settings"] = psWrap;
+                trojanSettings["servers"] = servers;
+                outbound["settings"] = trojanSettings;
 
                 var streamSettings = new Dictionary<string, object>();
                 streamSettings["network"] = network;
@@ -1325,7 +1322,7 @@ namespace GarraLio
             if (protocol.Equals("VMess", StringComparison.OrdinalIgnoreCase) || rawUrl.StartsWith("vmess://", StringComparison.OrdinalIgnoreCase))
             {
                 outbound["protocol"] = "vmess";
-                var vn = new Dictionary<string, object>();
+                var vmessSettings = new Dictionary<string, object>();
                 var servers = new List<object>();
                 var server = new Dictionary<string, object>();
 
@@ -1386,8 +1383,8 @@ namespace GarraLio
                 users.Add(user);
                 server["users"] = users;
                 servers.Add(server);
-                vn["vnext"] = servers;
-                outbound["settings"] = vn;
+                vmessSettings["vnext"] = servers;
+                outbound["settings"] = vmessSettings;
 
                 var streamSettings = new Dictionary<string, object>();
                 streamSettings["network"] = network;
@@ -1465,7 +1462,7 @@ namespace GarraLio
             if (protocol.Equals("Shadowsocks", StringComparison.OrdinalIgnoreCase) || rawUrl.StartsWith("ss://", StringComparison.OrdinalIgnoreCase))
             {
                 outbound["protocol"] = "shadowsocks";
-                var ssw = new Dictionary<string, object>();
+                var shadowsocksSettings = new Dictionary<string, object>();
                 var servers = new List<object>();
                 var server = new Dictionary<string, object>();
                 
@@ -1524,8 +1521,8 @@ namespace GarraLio
                 server["method"] = method;
                 server["password"] = password;
                 servers.Add(server);
-                ssw["servers"] = servers;
-                outbound["settings"] = ssw;
+                shadowsocksSettings["servers"] = servers;
+                outbound["settings"] = shadowsocksSettings;
                 return outbound;
             }
 
@@ -1533,7 +1530,7 @@ namespace GarraLio
             if (protocol.Equals("Hysteria2", StringComparison.OrdinalIgnoreCase) || rawUrl.StartsWith("hysteria2://", StringComparison.OrdinalIgnoreCase) || rawUrl.StartsWith("hy2://", StringComparison.OrdinalIgnoreCase))
             {
                 outbound["protocol"] = "hysteria2";
-                var h2w = new Dictionary<string, object>();
+                var hysteria2Settings = new Dictionary<string, object>();
                 var servers = new List<object>();
                 var server = new Dictionary<string, object>();
                 
@@ -1576,8 +1573,8 @@ namespace GarraLio
 
                 server["password"] = password;
                 servers.Add(server);
-                h2w["servers"] = servers;
-                outbound["settings"] = h2w;
+                hysteria2Settings["servers"] = servers;
+                outbound["settings"] = hysteria2Settings;
 
                 var streamSettings = new Dictionary<string, object>();
                 streamSettings["network"] = "hysteria2";
@@ -1594,7 +1591,7 @@ namespace GarraLio
                 rawUrl.StartsWith("wg://", StringComparison.OrdinalIgnoreCase))
             {
                 outbound["protocol"] = "wireguard";
-                var wgw = new Dictionary<string, object>();
+                var wireguardSettings = new Dictionary<string, object>();
                 
                 string secretKey = "";
                 string peerPublicKey = "";
@@ -1625,10 +1622,10 @@ namespace GarraLio
                     {
                         // If the conversion yields nothing, u stays the raw conf text. The scheme
                         // check below then fails and every field keeps its default.
-                        var ps = ConfigParser.ParseWireguardConf(u, null);
-                        if (ps != null && !string.IsNullOrEmpty(ps.RawUrl))
+                        var parsedConf = ConfigParser.ParseWireguardConf(u, null);
+                        if (parsedConf != null && !string.IsNullOrEmpty(parsedConf.RawUrl))
                         {
-                            u = ps.RawUrl;
+                            u = parsedConf.RawUrl;
                         }
                     }
 
@@ -1697,7 +1694,7 @@ namespace GarraLio
                 }
                 catch { }
 
-                wgw["secretKey"] = secretKey;
+                wireguardSettings["secretKey"] = secretKey;
 
                 // Split addresses by comma or space
                 var wgAddrs = new List<string>();
@@ -1715,7 +1712,7 @@ namespace GarraLio
                 // or only separators, the default single address is restored so the array is never
                 // empty.
                 if (wgAddrs.Count == 0) wgAddrs.Add("10.0.0.2/32");
-                wgw["address"] = wgAddrs.ToArray();
+                wireguardSettings["address"] = wgAddrs.ToArray();
 
                 var peers = new List<object>();
                 var peer = new Dictionary<string, object>();
@@ -1802,17 +1799,17 @@ namespace GarraLio
                 }
                 peer["allowedIPs"] = allowedIPs.ToArray();
                 peers.Add(peer);
-                wgw["peers"] = peers;
+                wireguardSettings["peers"] = peers;
                 if (reservedNums != null && reservedNums.Count > 0)
                 {
-                    wgw["reserved"] = reservedNums.ToArray();
+                    wireguardSettings["reserved"] = reservedNums.ToArray();
                 }
 
                 // A parsed MTU of 0 or below falls back to 1280. A failed TryParse also sets mtu
                 // to 0, so a malformed value ends up here too.
-                wgw["mtu"] = mtu > 0 ? mtu : 1280;
+                wireguardSettings["mtu"] = mtu > 0 ? mtu : 1280;
 
-                outbound["settings"] = wgw;
+                outbound["settings"] = wireguardSettings;
                 return outbound;
             }
             // ─── OPENVPN ───
