@@ -72,7 +72,7 @@ namespace GarraLio
             card.MouseEnter += (snd, ea) =>
             {
                 card.Background = new SolidColorBrush(Color.FromRgb(237, 233, 254)); // light purple hover
-                card.BorderBrush = new SolidColorBrush(Color.FromRgb(124, 77, 255));
+                card.BorderBrush = ThemeManager.Primary;
             };
             card.MouseLeave += (snd, ea) =>
             {
@@ -177,7 +177,7 @@ namespace GarraLio
                     Margin = new Thickness(0, 0, 0, 16)
                 });
 
-                Button btnAddFirst = CreateActionButton("➕ Add Config", Color.FromRgb(124, 77, 255), 130, 34);
+                Button btnAddFirst = CreateActionButton("➕ Add Config", ThemeManager.PrimaryPurple, 130, 34);
                 btnAddFirst.HorizontalAlignment = HorizontalAlignment.Center;
                 btnAddFirst.Click += (s, e) => ShowAddConfigDialog();
                 emptyPanel.Children.Add(btnAddFirst);
@@ -193,7 +193,7 @@ namespace GarraLio
             {
                 CornerRadius = new CornerRadius(14),
                 Background = c.IsActive ? (ThemeManager.IsDark ? new SolidColorBrush(Color.FromRgb(45,35,75)) : new SolidColorBrush(Color.FromRgb(245, 243, 255))) : ThemeManager.CardBg,
-                BorderBrush = c.IsActive ? new SolidColorBrush(Color.FromRgb(124, 77, 255)) : (c.IsSelected ? new SolidColorBrush(Color.FromRgb(99, 102, 241)) : ThemeManager.CardBorder),
+                BorderBrush = c.IsActive ? ThemeManager.Primary : (c.IsSelected ? new SolidColorBrush(Color.FromRgb(99, 102, 241)) : ThemeManager.CardBorder),
                 BorderThickness = new Thickness(c.IsActive ? 1.8 : (c.IsSelected ? 1.5 : 1), c.IsActive ? 1.8 : (c.IsSelected ? 1.5 : 1), c.IsActive ? 1.8 : (c.IsSelected ? 1.5 : 1), c.IsActive ? 1.8 : (c.IsSelected ? 1.5 : 1)),
                 Margin = new Thickness(0, 0, 0, 8),
                 Padding = new Thickness(14, 12, 14, 12),
@@ -426,7 +426,7 @@ namespace GarraLio
             };
             actionsPanel.Children.Add(pingBadge);
 
-            Button btnSelect = CreateSmallBtn(c.IsActive ? "ACTIVE" : "SELECT", c.IsActive ? Color.FromRgb(124, 77, 255) : Color.FromRgb(59, 130, 246));
+            Button btnSelect = CreateSmallBtn(c.IsActive ? "ACTIVE" : "SELECT", c.IsActive ? ThemeManager.PrimaryPurple : Color.FromRgb(59, 130, 246));
             btnSelect.Click += (s, e) => SetActiveConfig(c);
             actionsPanel.Children.Add(btnSelect);
 

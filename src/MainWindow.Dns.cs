@@ -33,7 +33,7 @@ namespace GarraLio
             txtTarget.TextChanged += (s, e) => _selectedDnsTarget = txtTarget.Text.Trim();
             Grid.SetColumn(txtTarget, 1);
             targetRow.Children.Add(txtTarget);
-            Button btnScan = CreateActionButton("⚡ Scan All", Color.FromRgb(124, 77, 255), 100, 32);
+            Button btnScan = CreateActionButton("⚡ Scan All", ThemeManager.PrimaryPurple, 100, 32);
             btnScan.Margin = new Thickness(10, 0, 0, 0);
             btnScan.Click += (s, e) => ScanDnsServers();
             Grid.SetColumn(btnScan, 2);
@@ -82,7 +82,7 @@ namespace GarraLio
                 pingBadge.Child = new TextBlock { Text = pingText, FontSize = 10.5, FontWeight = FontWeights.Bold, Foreground = new SolidColorBrush(pingColor) };
                 actions.Children.Add(pingBadge);
 
-                Button btnUse = CreateSmallBtn(isPrimary ? "PRIMARY" : "SET PRIMARY", isPrimary ? Color.FromRgb(124, 77, 255) : Color.FromRgb(59, 130, 246));
+                Button btnUse = CreateSmallBtn(isPrimary ? "PRIMARY" : "SET PRIMARY", isPrimary ? ThemeManager.PrimaryPurple : Color.FromRgb(59, 130, 246));
                 string ip = d.Ip;
                 btnUse.Click += (s, e) => SetPrimaryDns(ip);
                 actions.Children.Add(btnUse);

@@ -38,17 +38,17 @@ namespace GarraLio
                         (ThemeManager.IsDark ? new SolidColorBrush(Color.FromArgb(70, 124, 77, 255)) : new SolidColorBrush(Color.FromArgb(35, 124, 77, 255))) : 
                         Brushes.Transparent;
                     _sidebarBtnBorders[i].BorderBrush = active ? 
-                        new SolidColorBrush(Color.FromRgb(124, 77, 255)) : Brushes.Transparent;
+                        ThemeManager.Primary : Brushes.Transparent;
                 }
 
                 if (_navLabels[i] != null)
                 {
-                    _navLabels[i].Foreground = active ? new SolidColorBrush(Color.FromRgb(124, 77, 255)) : ThemeManager.TextSecondary;
+                    _navLabels[i].Foreground = active ? ThemeManager.Primary : ThemeManager.TextSecondary;
                     _navLabels[i].FontWeight = active ? FontWeights.Bold : FontWeights.Normal;
                 }
                 if (_navIcons[i] != null)
                 {
-                    _navIcons[i].Foreground = active ? new SolidColorBrush(Color.FromRgb(124, 77, 255)) : ThemeManager.TextSecondary;
+                    _navIcons[i].Foreground = active ? ThemeManager.Primary : ThemeManager.TextSecondary;
                 }
                 
                 if (_tabGrids[i] != null)
@@ -144,7 +144,7 @@ namespace GarraLio
                 Margin = new Thickness(0, 0, 12, 0),
                 VerticalAlignment = System.Windows.VerticalAlignment.Center
             };
-            _lblActiveServerProto = new TextBlock { Text = "VLESS", FontSize = 9.5, FontWeight = FontWeights.Bold, Foreground = new SolidColorBrush(Color.FromRgb(124, 77, 255)), HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = System.Windows.VerticalAlignment.Center };
+            _lblActiveServerProto = new TextBlock { Text = "VLESS", FontSize = 9.5, FontWeight = FontWeights.Bold, Foreground = ThemeManager.Primary, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = System.Windows.VerticalAlignment.Center };
             activeBadge.Child = _lblActiveServerProto;
             Grid.SetColumn(activeBadge, 0);
             activeGrid.Children.Add(activeBadge);
@@ -184,7 +184,7 @@ namespace GarraLio
 
             StackPanel noteInner = new StackPanel();
             StackPanel noteHeaderStack = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 6) };
-            noteHeaderStack.Children.Add(new TextBlock { Text = "💬 Note from Config Creator", FontSize = 12, FontWeight = FontWeights.Bold, Foreground = new SolidColorBrush(Color.FromRgb(124, 77, 255)), VerticalAlignment = System.Windows.VerticalAlignment.Center });
+            noteHeaderStack.Children.Add(new TextBlock { Text = "💬 Note from Config Creator", FontSize = 12, FontWeight = FontWeights.Bold, Foreground = ThemeManager.Primary, VerticalAlignment = System.Windows.VerticalAlignment.Center });
             
             _txtActiveNoteBadges = new TextBlock
             {
@@ -349,10 +349,10 @@ namespace GarraLio
             // picks up the current theme's colors.
             Brush infoBg = ThemeManager.IsDark ? new SolidColorBrush(Color.FromRgb(59, 45, 96)) : new SolidColorBrush(Color.FromRgb(237, 233, 254));
             Brush cardNormalBg = ThemeManager.CardBg;
-            Brush accentPurpleStroke = new SolidColorBrush(Color.FromRgb(124, 77, 255));
+            Brush accentPurpleStroke = ThemeManager.Primary;
             Brush normalBorder = ThemeManager.CardBorder;
 
-            Brush activeTextBrush = new SolidColorBrush(Color.FromRgb(124, 77, 255));
+            Brush activeTextBrush = ThemeManager.Primary;
             Brush normalTextBrush = ThemeManager.TextSecondary;
 
             // Standard State

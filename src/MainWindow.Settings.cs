@@ -385,11 +385,11 @@ public partial class MainWindow
         // The ID is read once while the page is built. Both the label and the copy button use this
         // same captured value.
         var myDevId = DeviceSecurity.GetDeviceId();
-        secInfo.Children.Add(new TextBlock { Text = myDevId, FontSize = 12, FontWeight = FontWeights.Bold, Foreground = new SolidColorBrush(Color.FromRgb(124, 77, 255)), Margin = new Thickness(0, 3, 0, 0) });
+        secInfo.Children.Add(new TextBlock { Text = myDevId, FontSize = 12, FontWeight = FontWeights.Bold, Foreground = ThemeManager.Primary, Margin = new Thickness(0, 3, 0, 0) });
         Grid.SetColumn(secInfo, 1);
         secGrid.Children.Add(secInfo);
 
-        var copyBtn = CreateActionButton("📋 Copy ID", Color.FromRgb(124, 77, 255), 90, 28);
+        var copyBtn = CreateActionButton("📋 Copy ID", ThemeManager.PrimaryPurple, 90, 28);
         copyBtn.Click += (s, e) =>
         {
             // The Clipboard throws while another process holds it open; that is shown, not let

@@ -82,7 +82,7 @@ namespace GarraLio
             };
 
             StackPanel pActions = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
-            Button btnCopy = CreateActionButton("📋 Copy Link", Color.FromRgb(124, 77, 255), 100, 32);
+            Button btnCopy = CreateActionButton("📋 Copy Link", ThemeManager.PrimaryPurple, 100, 32);
             btnCopy.Click += (s, e) =>
             {
                 try
@@ -146,7 +146,7 @@ namespace GarraLio
             sp.Children.Add(new Image { Source = QrCodeHelper.GenerateQrBitmap(link, 440), Width = 240, Height = 240, Margin = new Thickness(0, 4, 0, 14) });
 
             StackPanel pActions = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
-            Button btnCopy = CreateActionButton("📋 Copy Link", Color.FromRgb(124, 77, 255), 100, 32);
+            Button btnCopy = CreateActionButton("📋 Copy Link", ThemeManager.PrimaryPurple, 100, 32);
             btnCopy.Click += (s, e) =>
             {
                 try

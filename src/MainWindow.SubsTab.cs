@@ -32,8 +32,8 @@ namespace GarraLio
                 Cursor = System.Windows.Input.Cursors.Hand
             };
             StackPanel pAdd = new StackPanel { Orientation = Orientation.Horizontal };
-            pAdd.Children.Add(new TextBlock { Text = "🔗 ", FontSize = 13, Foreground = new SolidColorBrush(Color.FromRgb(124, 77, 255)), VerticalAlignment = VerticalAlignment.Center });
-            pAdd.Children.Add(new TextBlock { Text = "Add Subscription", FontSize = 12.5, FontWeight = FontWeights.Bold, Foreground = new SolidColorBrush(Color.FromRgb(124, 77, 255)), VerticalAlignment = VerticalAlignment.Center });
+            pAdd.Children.Add(new TextBlock { Text = "🔗 ", FontSize = 13, Foreground = ThemeManager.Primary, VerticalAlignment = VerticalAlignment.Center });
+            pAdd.Children.Add(new TextBlock { Text = "Add Subscription", FontSize = 12.5, FontWeight = FontWeights.Bold, Foreground = ThemeManager.Primary, VerticalAlignment = VerticalAlignment.Center });
             btnAddSub.Child = pAdd;
             btnAddSub.MouseDown += (s, e) => PromptAddSubscription();
             subsContent.Children.Add(btnAddSub);
@@ -153,7 +153,7 @@ namespace GarraLio
             Button btnCancel = CreateActionButton("Cancel", Color.FromRgb(148, 163, 184), 80, 32);
             btnCancel.Click += (s, e) => w.Close();
             pActions.Children.Add(btnCancel);
-            Button btnAdd = CreateActionButton("Add & Sync", Color.FromRgb(124, 77, 255), 110, 32);
+            Button btnAdd = CreateActionButton("Add & Sync", ThemeManager.PrimaryPurple, 110, 32);
             btnAdd.Click += (s, e) =>
             {
                 string u = txtUrl.Text.Trim();
@@ -225,7 +225,7 @@ namespace GarraLio
                 headerRow.Children.Add(titleBox);
 
                 StackPanel actions = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
-                Button btnRefresh = CreateSmallBtn("🔄", Color.FromRgb(124, 77, 255));
+                Button btnRefresh = CreateSmallBtn("🔄", ThemeManager.PrimaryPurple);
                 // Each card's handlers capture that card's own subscription, because the foreach
                 // variable is a fresh copy on every iteration.
                 btnRefresh.Click += (s, e) => SyncSubscription(sub);
@@ -244,7 +244,7 @@ namespace GarraLio
                     RefreshConfigsList();
                 };
                 actions.Children.Add(btnDel);
-                Grid.SetColumn(actions, 3);
+                Grid.SetColumn(actions, 2);
                 headerRow.Children.Add(actions);
                 sp.Children.Add(headerRow);
 

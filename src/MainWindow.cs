@@ -262,7 +262,7 @@ namespace GarraLio
             // --- TITLE BAR ---
             Border titleBar = new Border
             {
-                Background = new LinearGradientBrush(Color.FromRgb(109, 40, 217), Color.FromRgb(124, 77, 255), new Point(0, 0), new Point(1, 0)),
+                Background = new LinearGradientBrush(Color.FromRgb(109, 40, 217), ThemeManager.PrimaryPurple, new Point(0, 0), new Point(1, 0)),
                 Padding = new Thickness(16, 10, 14, 10),
                 CornerRadius = new CornerRadius(16, 16, 0, 0)
             };
@@ -417,7 +417,7 @@ namespace GarraLio
                 {
                     CornerRadius = new CornerRadius(10),
                     Background = i == 0 ? (ThemeManager.IsDark ? new SolidColorBrush(Color.FromArgb(70, 124, 77, 255)) : new SolidColorBrush(Color.FromArgb(35, 124, 77, 255))) : System.Windows.Media.Brushes.Transparent,
-                    BorderBrush = i == 0 ? new SolidColorBrush(Color.FromRgb(124, 77, 255)) : System.Windows.Media.Brushes.Transparent,
+                    BorderBrush = i == 0 ? ThemeManager.Primary : System.Windows.Media.Brushes.Transparent,
                     BorderThickness = new Thickness(1),
                     Margin = new Thickness(0, 0, 0, 6),
                     Cursor = System.Windows.Input.Cursors.Hand
@@ -428,12 +428,12 @@ namespace GarraLio
                 rowG.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
                 rowG.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 
-                TextBlock iconLbl = new TextBlock { Text = navIcons[i], FontSize = 15, Foreground = i == 0 ? new SolidColorBrush(Color.FromRgb(124, 77, 255)) : ThemeManager.TextSecondary, VerticalAlignment = System.Windows.VerticalAlignment.Center, Margin = new Thickness(0, 0, 12, 0) };
+                TextBlock iconLbl = new TextBlock { Text = navIcons[i], FontSize = 15, Foreground = i == 0 ? ThemeManager.Primary : ThemeManager.TextSecondary, VerticalAlignment = System.Windows.VerticalAlignment.Center, Margin = new Thickness(0, 0, 12, 0) };
                 _navIcons[i] = iconLbl;
                 Grid.SetColumn(iconLbl, 0);
                 rowG.Children.Add(iconLbl);
 
-                TextBlock textLbl = new TextBlock { Text = navTitles[i], FontSize = 12.5, FontWeight = i == 0 ? FontWeights.Bold : FontWeights.Normal, Foreground = i == 0 ? new SolidColorBrush(Color.FromRgb(124, 77, 255)) : ThemeManager.TextSecondary, VerticalAlignment = System.Windows.VerticalAlignment.Center };
+                TextBlock textLbl = new TextBlock { Text = navTitles[i], FontSize = 12.5, FontWeight = i == 0 ? FontWeights.Bold : FontWeights.Normal, Foreground = i == 0 ? ThemeManager.Primary : ThemeManager.TextSecondary, VerticalAlignment = System.Windows.VerticalAlignment.Center };
                 _navLabels[i] = textLbl;
                 Grid.SetColumn(textLbl, 1);
                 rowG.Children.Add(textLbl);
@@ -460,7 +460,7 @@ namespace GarraLio
             _lblSidebarServer = new TextBlock { Text = "No active server", FontSize = 10, Foreground = ThemeManager.TextSecondary, TextTrimming = TextTrimming.CharacterEllipsis, Margin = new Thickness(0, 0, 0, 4) };
             ssSp.Children.Add(_lblSidebarServer);
 
-            _lblSidebarProxy = new TextBlock { Text = "System Proxy: OFF", FontSize = 9.5, FontWeight = FontWeights.SemiBold, Foreground = new SolidColorBrush(Color.FromRgb(124, 77, 255)) };
+            _lblSidebarProxy = new TextBlock { Text = "System Proxy: OFF", FontSize = 9.5, FontWeight = FontWeights.SemiBold, Foreground = ThemeManager.Primary };
             ssSp.Children.Add(_lblSidebarProxy);
 
             sideStatusBorder.Child = ssSp;
@@ -536,7 +536,7 @@ namespace GarraLio
                     // With size 64, the outer fill spans 2 to 62 on both axes and the inner
                     // outline spans 5 to 59. This leaves a 3-unit band between the two.
                     Rect r = new Rect(2, 2, size - 4, size - 4);
-                    dc.DrawRoundedRectangle(new SolidColorBrush(Color.FromRgb(124, 77, 255)), null, r, 14, 14);
+                    dc.DrawRoundedRectangle(ThemeManager.Primary, null, r, 14, 14);
                     dc.DrawRoundedRectangle(null, new Pen(new SolidColorBrush(Color.FromRgb(167, 139, 250)), 2), new Rect(5, 5, size - 10, size - 10), 10, 10);
 
                     PathGeometry pg = new PathGeometry();

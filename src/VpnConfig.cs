@@ -181,7 +181,7 @@ namespace GarraLio
                     try
                     {
                         // URL-safe Base64 is read too, as ConfigParser reads it on import.
-                        string b64 = rawUrl.Substring(8).Trim().Replace('-', '+').Replace('_', '/');
+                        string b64 = rawUrl.Substring("vmess://".Length).Trim().Replace('-', '+').Replace('_', '/');
                         int mod4 = b64.Length % 4;
                         // Restores stripped Base64 padding. A length of 10 has 10 % 4 = 2, so "=="
                         // is added to reach 12.
