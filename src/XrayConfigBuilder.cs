@@ -859,9 +859,9 @@ namespace GarraLio
                         if (innerXray.ContainsKey("V2rayConfig"))
                         {
                             var innerPayload = innerXray["V2rayConfig"];
-                            if (innerPayload is string)
+                            if (innerPayload is string payloadText)
                             {
-                                string s = ((string)innerPayload).Trim();
+                                string s = payloadText.Trim();
                                 if (!s.StartsWith("{"))
                                 {
                                     s = ConfigParser.TryDecodeBase64AndDecompress(s);
@@ -870,9 +870,9 @@ namespace GarraLio
                                 // wrapper. The wrapper then has no outbounds and yields nothing.
                                 try { innerXray = json.Deserialize<Dictionary<string, object>>(s); } catch {}
                             }
-                            else if (innerPayload is Dictionary<string, object>)
+                            else if (innerPayload is Dictionary<string, object> payloadDict)
                             {
-                                innerXray = (Dictionary<string, object>)innerPayload;
+                                innerXray = payloadDict;
                             }
                         }
 
@@ -880,9 +880,8 @@ namespace GarraLio
                         {
                             foreach (object outObj in (System.Collections.IEnumerable)innerXray["outbounds"])
                             {
-                                if (outObj is Dictionary<string, object>)
+                                if (outObj is Dictionary<string, object> oDict)
                                 {
-                                    var oDict = (Dictionary<string, object>)outObj;
                                     string p = oDict.ContainsKey("protocol") && oDict["protocol"] != null ? oDict["protocol"].ToString().ToLowerInvariant() : "";
 
                                     if (p != "freedom" && p != "blackhole" && p != "dns" && !string.IsNullOrEmpty(p))
@@ -1076,8 +1075,7 @@ namespace GarraLio
                     {
                         try
                         {
-                            var extraParsed = new JavaScriptSerializer().DeserializeObject(extra);
-                            xSettings["extra"] = extraParsed;
+                            xSettings["extra"] = new JavaScriptSerializer().DeserializeObject(extra);
                         }
                         catch {}
                     }
