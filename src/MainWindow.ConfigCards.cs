@@ -632,10 +632,5 @@ namespace GarraLio
             if (proto == "OpenVPN") return Color.FromRgb(217, 119, 6);
             return Color.FromRgb(71, 85, 105);
         }
-
-        private Color GetProtocolColor(string proto)
-        {
-            return GetProtocolTextColor(proto);
-        }
     }
 }
