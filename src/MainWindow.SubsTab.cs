@@ -195,15 +195,15 @@ namespace GarraLio
             if (_subscriptions.Count == 0)
             {
                 Border empty = CreateCard(new Thickness(0, 10, 0, 0));
-                TextBlock et = new TextBlock { Text = "No subscriptions added yet.\nTap 'Add Subscription' below to import your configs feed.", Foreground = new SolidColorBrush(Color.FromRgb(100, 116, 139)), TextAlignment = TextAlignment.Center, FontSize = 12, Margin = new Thickness(24) };
-                empty.Child = et;
+                TextBlock emptyText = new TextBlock { Text = "No subscriptions added yet.\nTap 'Add Subscription' below to import your configs feed.", Foreground = new SolidColorBrush(Color.FromRgb(100, 116, 139)), TextAlignment = TextAlignment.Center, FontSize = 12, Margin = new Thickness(24) };
+                empty.Child = emptyText;
                 _spSubsList.Children.Add(empty);
                 return;
             }
 
             foreach (SubscriptionItem sub in _subscriptions)
             {
-                Border br = CreateCard(new Thickness(0, 0, 0, 12));
+                Border card = CreateCard(new Thickness(0, 0, 0, 12));
                 StackPanel sp = new StackPanel { Margin = new Thickness(16) };
                 
                 Grid headerRow = new Grid();
@@ -217,10 +217,10 @@ namespace GarraLio
                 headerRow.Children.Add(iconPill);
 
                 StackPanel titleBox = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
-                TextBlock st = new TextBlock { Text = sub.Name, FontSize = 14, FontWeight = FontWeights.Bold, Foreground = new SolidColorBrush(Color.FromRgb(30, 41, 59)) };
-                TextBlock su = new TextBlock { Text = sub.Url, FontSize = 10.5, Foreground = new SolidColorBrush(Color.FromRgb(100, 116, 139)), TextTrimming = TextTrimming.CharacterEllipsis, Margin = new Thickness(0, 2, 0, 0) };
-                titleBox.Children.Add(st);
-                titleBox.Children.Add(su);
+                TextBlock nameText = new TextBlock { Text = sub.Name, FontSize = 14, FontWeight = FontWeights.Bold, Foreground = new SolidColorBrush(Color.FromRgb(30, 41, 59)) };
+                TextBlock urlText = new TextBlock { Text = sub.Url, FontSize = 10.5, Foreground = new SolidColorBrush(Color.FromRgb(100, 116, 139)), TextTrimming = TextTrimming.CharacterEllipsis, Margin = new Thickness(0, 2, 0, 0) };
+                titleBox.Children.Add(nameText);
+                titleBox.Children.Add(urlText);
                 Grid.SetColumn(titleBox, 1);
                 headerRow.Children.Add(titleBox);
 
@@ -258,7 +258,7 @@ namespace GarraLio
                     Padding = new Thickness(12, 10, 12, 10),
                     Margin = new Thickness(0, 12, 0, 10)
                 };
-                StackPanel qp = new StackPanel();
+                StackPanel quotaPanel = new StackPanel();
                 
                 Grid qRow = new Grid();
                 qRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
@@ -276,7 +276,7 @@ namespace GarraLio
                 qRight.Children.Add(new TextBlock { Text = string.IsNullOrEmpty(sub.ExpiryLabel) ? "No Expiry / Lifetime" : sub.ExpiryLabel, FontSize = 11, FontWeight = FontWeights.SemiBold, Foreground = new SolidColorBrush(Color.FromRgb(245, 158, 11)) });
                 Grid.SetColumn(qRight, 1);
                 qRow.Children.Add(qRight);
-                qp.Children.Add(qRow);
+                quotaPanel.Children.Add(qRow);
                 
                 Border barBg = new Border
                 {
@@ -299,7 +299,7 @@ namespace GarraLio
                 barBg.Child = barFg;
                 // The fill follows the track's width once it is laid out, as the card stretches.
                 barBg.SizeChanged += (s, e) => barFg.Width = Math.Max(4, (capped / 100.0) * barBg.ActualWidth);
-                qp.Children.Add(barBg);
+                quotaPanel.Children.Add(barBg);
                 
                 TextBlock qFoot = new TextBlock
                 {
@@ -308,24 +308,24 @@ namespace GarraLio
                     Foreground = new SolidColorBrush(Color.FromRgb(100, 116, 139)),
                     HorizontalAlignment = HorizontalAlignment.Right
                 };
-                qp.Children.Add(qFoot);
-                quotaBox.Child = qp;
+                quotaPanel.Children.Add(qFoot);
+                quotaBox.Child = quotaPanel;
                 sp.Children.Add(quotaBox);
 
                 // Config count and updated time
-                Grid cr = new Grid();
-                cr.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-                cr.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+                Grid countRow = new Grid();
+                countRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+                countRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
                 // The config count is recomputed from the shared config list on every redraw, so
                 // it follows syncs and deletions.
                 List<VpnConfig> linked = _configs.FindAll(c => c.SubscriptionId == sub.Id);
-                TextBlock ct = new TextBlock { Text = string.Format("🗄\uFE0F {0} Configs included", linked.Count), FontSize = 11, FontWeight = FontWeights.Bold, Foreground = new SolidColorBrush(Color.FromRgb(30, 41, 59)) };
-                Grid.SetColumn(ct, 0);
-                cr.Children.Add(ct);
-                TextBlock ut = new TextBlock { Text = "Updated " + sub.LastUpdated, FontSize = 10, Foreground = new SolidColorBrush(Color.FromRgb(148, 163, 184)) };
-                Grid.SetColumn(ut, 1);
-                cr.Children.Add(ut);
-                sp.Children.Add(cr);
+                TextBlock countText = new TextBlock { Text = string.Format("🗄\uFE0F {0} Configs included", linked.Count), FontSize = 11, FontWeight = FontWeights.Bold, Foreground = new SolidColorBrush(Color.FromRgb(30, 41, 59)) };
+                Grid.SetColumn(countText, 0);
+                countRow.Children.Add(countText);
+                TextBlock updatedText = new TextBlock { Text = "Updated " + sub.LastUpdated, FontSize = 10, Foreground = new SolidColorBrush(Color.FromRgb(148, 163, 184)) };
+                Grid.SetColumn(updatedText, 1);
+                countRow.Children.Add(updatedText);
+                sp.Children.Add(countRow);
                 
                 // A feed with no linked configs gets a hint pointing to the refresh button.
                 if (linked.Count == 0)
@@ -334,8 +334,8 @@ namespace GarraLio
                     sp.Children.Add(hint);
                 }
 
-                br.Child = sp;
-                _spSubsList.Children.Add(br);
+                card.Child = sp;
+                _spSubsList.Children.Add(card);
             }
         }
     }
